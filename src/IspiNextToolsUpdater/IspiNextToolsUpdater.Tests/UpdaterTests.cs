@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Xml.Linq;
 using Xunit;
 
 // every run of the updater sees every process named IspiNextTools or IspiNextToolsMaintenanceTask
@@ -130,6 +131,43 @@ namespace IspiNextToolsUpdater.Tests
         }
 
         [Fact]
+        public void Job7_RunningIspiNextToolsIsClosedWithItsChildren()
+        {
+            Publish(_server, NewTools);
+            Process tools = StartAs("IspiNextTools", "/bin/bash", "-c \"sleep 120 & echo $!; wait\"");
+            int child = int.Parse(tools.StandardOutput.ReadLine());
+
+            Run(StartServer());
+
+            Assert.Equal(Version(NewTools), Version(_installed));
+            Assert.True(tools.WaitForExit(10000));
+            string childStat = "/proc/" + child + "/stat";
+            Assert.True(!File.Exists(childStat) || File.ReadAllText(childStat).Contains(") Z "), "child process still runs");
+        }
+
+        [Fact]
+        public void Job8_RegistersBothTasksOnceAndCorrectsThem()
+        {
+            Publish(_server, NewTools, "IspiNextToolsMaintenanceTask.exe");
+            int port = StartServer();
+            string tasks = Path.Combine(_root, "IspiNextToolsUpdater", "Tasks");
+            string maintenance = Path.Combine(tasks, "Melvafen ISPI Next Tools Maintenance Task.xml");
+            string updater = Path.Combine(tasks, "Melvafen ISPI Next Tools Software Updater.xml");
+
+            Run(port);
+            AssertTask(maintenance, "PT10M", _root + "\\IspiNextTools\\", "IspiNextToolsMaintenanceTask.exe");
+            AssertTask(updater, "PT30M", _root + "\\IspiNextToolsUpdater\\", "IspiNextToolsUpdater.exe");
+
+            // a task that holds these values is not registered again; one that doesn't is corrected
+            DateTime unchanged = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            File.SetLastWriteTimeUtc(maintenance, unchanged);
+            File.WriteAllText(updater, File.ReadAllText(updater).Replace("PT30M", "PT5M"));
+            Run(port);
+            Assert.Equal(unchanged, File.GetLastWriteTimeUtc(maintenance));
+            AssertTask(updater, "PT30M", _root + "\\IspiNextToolsUpdater\\", "IspiNextToolsUpdater.exe");
+        }
+
+        [Fact]
         public void Job9_UnreachableServerIsLoggedAndTheRunFinishes()
         {
             string log = Run(FreePort());
@@ -216,6 +254,18 @@ namespace IspiNextToolsUpdater.Tests
         {
             File.WriteAllText(Path.Combine(_root, "IspiNextToolsUpdater", "settings.json"),
                 "{\"isDownloadStation\": " + isDownloadStation.ToString().ToLower() + ", \"sharedStoreagePath\": \"" + sharedStoreagePath + "\"}");
+        }
+
+        private static void AssertTask(string file, string interval, string folder, string program)
+        {
+            XElement task = XElement.Load(file);
+            XElement trigger = task.Elements("DailyTrigger").Single();
+            XElement action = task.Elements("ExecAction").Single();
+            Assert.Equal(new string[] { "SYSTEM", "ServiceAccount", "Highest", "V2_1", "1", interval, "P1D", "PT3M", folder + program, folder },
+                new string[] { (string)task.Attribute("UserId"), (string)task.Attribute("LogonType"), (string)task.Attribute("RunLevel"), (string)task.Attribute("Compatibility"),
+                    (string)trigger.Attribute("DaysInterval"), (string)trigger.Attribute("Interval"), (string)trigger.Attribute("Duration"), (string)trigger.Attribute("RandomDelay"),
+                    (string)action.Attribute("Path"), (string)action.Attribute("WorkingDirectory") });
+            Assert.Equal(DateTime.Today, (DateTime)trigger.Attribute("StartBoundary"));
         }
 
         private static string Version(string assembly)
