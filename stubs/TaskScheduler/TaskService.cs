@@ -59,8 +59,9 @@ namespace Microsoft.Win32.TaskScheduler
                 exec.SetAttributeValue("WorkingDirectory", action.WorkingDirectory);
                 task.Add(exec);
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(FileName(path)));
-            task.Save(FileName(path));
+            string fileName = FileName(path);
+            Directory.CreateDirectory(Path.GetDirectoryName(fileName));
+            task.Save(fileName);
             return new Task(path);
         }
     }
