@@ -615,6 +615,7 @@ namespace IspiNextToolsUpdater
             {
                 Process proc = Process.GetProcessById(pid);
                 proc.Kill();
+                proc.WaitForExit(); // Kill only starts ending the process; its files stay locked until it has exited
             }
             catch (ArgumentException)
             { /* process already exited */ }
