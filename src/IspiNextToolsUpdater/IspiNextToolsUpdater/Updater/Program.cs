@@ -441,11 +441,11 @@ namespace IspiNextToolsUpdater
         {
             TaskService ts = new TaskService();
             Boolean needsSave = false;
-            Task melvafenMaintenanceTask = ts.FindTask("Melvafen ISPI Next Tools Software Updater", true);
+            Task melvafenUpdateTask = ts.FindTask("Melvafen ISPI Next Tools Software Updater", true);
             TaskDefinition td;
-            if (melvafenMaintenanceTask != null)
+            if (melvafenUpdateTask != null)
             {
-                td = melvafenMaintenanceTask.Definition;
+                td = melvafenUpdateTask.Definition;
 
                 if (td.Triggers.Count > 1)
                 {
