@@ -61,7 +61,7 @@ namespace IspiNextToolsUpdater.Tests
         }
 
         [Fact]
-        public void Job1_LogLeavesOutMessagesAboveItsLevel()
+        public void LogLeavesOutMessagesAboveItsLevel()
         {
             string logPath = Path.Combine(_root, "Log");
             logWriter.LogWriter log = new logWriter.LogWriter(logPath, logWriter.logLevels.Warning);
@@ -77,7 +77,7 @@ namespace IspiNextToolsUpdater.Tests
         }
 
         [Fact]
-        public void Job3_WithoutSettings_InstallsTheServersZip()
+        public void WithoutSettings_InstallsTheServersZip()
         {
             Publish(_server, NewTools);
 
@@ -87,7 +87,7 @@ namespace IspiNextToolsUpdater.Tests
         }
 
         [Fact]
-        public void Job4_InstallsFromNasOnlyWhenVersionDiffers()
+        public void InstallsFromNasOnlyWhenVersionDiffers()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_installed));
             File.Copy(OldTools, _installed);
@@ -105,7 +105,7 @@ namespace IspiNextToolsUpdater.Tests
         }
 
         [Fact]
-        public void Job5_DownloadStationFillsEmptyNasAndInstalls()
+        public void DownloadStationFillsEmptyNasAndInstalls()
         {
             Publish(_server, NewTools);
             WriteSettings(true, _nas);
@@ -119,7 +119,7 @@ namespace IspiNextToolsUpdater.Tests
         }
 
         [Fact]
-        public void Job6_WhileMaintenanceTaskRunsNothingIsReplaced()
+        public void WhileMaintenanceTaskRunsNothingIsReplaced()
         {
             Publish(_server, NewTools);
             StartAs("IspiNextToolsMaintenanceTask", "/bin/sleep", "120");
@@ -131,7 +131,7 @@ namespace IspiNextToolsUpdater.Tests
         }
 
         [Fact]
-        public void Job7_RunningIspiNextToolsIsClosedWithItsChildren()
+        public void RunningIspiNextToolsIsClosedWithItsChildren()
         {
             Publish(_server, NewTools);
             Process tools = StartAs("IspiNextTools", "/bin/bash", "-c \"sleep 120 & echo $!; wait\"");
@@ -146,7 +146,7 @@ namespace IspiNextToolsUpdater.Tests
         }
 
         [Fact]
-        public void Job8_RegistersBothTasksOnceAndCorrectsThem()
+        public void RegistersBothTasksOnceAndCorrectsThem()
         {
             Publish(_server, NewTools, "IspiNextToolsMaintenanceTask.exe");
             int port = StartServer();
@@ -168,7 +168,7 @@ namespace IspiNextToolsUpdater.Tests
         }
 
         [Fact]
-        public void Job9_UnreachableServerIsLoggedAndTheRunFinishes()
+        public void UnreachableServerIsLoggedAndTheRunFinishes()
         {
             string log = Run(FreePort());
 
@@ -176,7 +176,7 @@ namespace IspiNextToolsUpdater.Tests
         }
 
         /// <summary>
-        /// runs the updater once; every run logs its start and finish (job 1)
+        /// runs the updater once; every run logs its start and finish
         /// </summary>
         private string Run(int proxyPort)
         {
